@@ -270,6 +270,8 @@ namespace SmileProxy
 		{
 			ListenerStop();
 			SystemConfigSerialize();
+			// 閉じるボタンと区別し、フォームを閉じさせる
+			_SystemShutdown = true;
 			Application.Exit();
 		}
 

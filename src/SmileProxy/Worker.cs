@@ -182,7 +182,17 @@ namespace SmileProxy
 
 				if (bc != null && bc.CacheExists) {
 					// キャッシュが有る場合は、空のヘッダだけを返しておく
-					bw.Write("HTTP/1.0 200\r\n\r\n");
+					byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 200\r\n\r\n");
+					ns_out.Write(head, 0, head.Length);
+					// キャッシュからデータを転送する
+					for(;;) { 
+						readsize = bc.Read(buffer, 0, buffer.Length);
+						if (readsize <= 0) {
+							break;
+						}
+						ns_out.Write(buffer, 0, readsize);
+					}
+					return;
 				} else {
 					// ヘッダ送信
 					Console.WriteLine(_HttpHeader.Uri);
