@@ -23,21 +23,15 @@ namespace SmileProxy.Tests
 		{
 			string dir = EnterTempDir();
 			string file = Path.Combine(dir, "cache", "sm12345.flv");
-			int port = FreePort();
-			Listener listener = new Listener(port);
-			listener.Start();
-			try {
-				using (Origin origin = new Origin(80, Head.Concat(Body(1)).ToArray())) {
+			using (Origin origin = new Origin(80, Head.Concat(Body(1)).ToArray())) {
+				Through(port => {
 					Assert.Equal(origin.Answer, Ask(port, Video));
 					Assert.Equal(Body(1), File.ReadAllBytes(file));
 
 					origin.Answer = Head.Concat(Body(2)).ToArray();
-					byte[] got = Ask(port, Video);
-					Assert.Equal(Encoding.ASCII.GetBytes("HTTP/1.0 200\r\n\r\n").Concat(Body(1)), got);
+					Assert.Equal(Encoding.ASCII.GetBytes("HTTP/1.0 200\r\n\r\n").Concat(Body(1)), Ask(port, Video));
 					Assert.Equal(Body(1), File.ReadAllBytes(file));
-				}
-			} finally {
-				listener.Stop();
+				});
 			}
 		}
 
@@ -46,15 +40,8 @@ namespace SmileProxy.Tests
 		{
 			string dir = EnterTempDir();
 			Directory.CreateDirectory(Path.Combine(dir, "cache", "sm12345.flv.lock"));
-			int port = FreePort();
-			Listener listener = new Listener(port);
-			listener.Start();
-			try {
-				using (Origin origin = new Origin(80, Head.Concat(Body(1)).ToArray())) {
-					Assert.Equal(origin.Answer, Ask(port, Video));
-				}
-			} finally {
-				listener.Stop();
+			using (Origin origin = new Origin(80, Head.Concat(Body(1)).ToArray())) {
+				Through(port => Assert.Equal(origin.Answer, Ask(port, Video)));
 			}
 			Assert.False(File.Exists(Path.Combine(dir, "cache", "sm12345.flv")));
 		}

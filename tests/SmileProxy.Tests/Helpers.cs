@@ -36,6 +36,19 @@ namespace SmileProxy.Tests
 			return port;
 		}
 
+		/// <summary> 空いたポートで Listener を動かし、そのポートで body を実行する </summary>
+		public static void Through(Action<int> body)
+		{
+			int port = FreePort();
+			Listener listener = new Listener(port);
+			listener.Start();
+			try {
+				body(port);
+			} finally {
+				listener.Stop();
+			}
+		}
+
 		/// <summary> dir に port の設定ファイルを置く </summary>
 		public static void WriteConfig(string dir, int port)
 		{

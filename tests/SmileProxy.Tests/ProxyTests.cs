@@ -14,16 +14,8 @@ namespace SmileProxy.Tests
 			byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 256\r\n\r\n")
 				.Concat(Enumerable.Range(0, 256).Select(i => (byte)i)).ToArray();
 			using (Origin origin = new Origin(0, answer)) {
-				int port = FreePort();
-				Listener listener = new Listener(port);
-				listener.Start();
-				try {
-					byte[] got = Ask(port, "GET http://127.0.0.1:" + origin.Port + "/dir/a.txt?x=1 HTTP/1.1\r\n"
-						+ "Host: 127.0.0.1\r\nProxy-Connection: Keep-Alive\r\nRange: bytes=0-\r\n\r\n");
-					Assert.Equal(answer, got);
-				} finally {
-					listener.Stop();
-				}
+				Through(port => Assert.Equal(answer, Ask(port, "GET http://127.0.0.1:" + origin.Port + "/dir/a.txt?x=1 HTTP/1.1\r\n"
+					+ "Host: 127.0.0.1\r\nProxy-Connection: Keep-Alive\r\nRange: bytes=0-\r\n\r\n")));
 				string request = Assert.Single(origin.Requests);
 				Assert.StartsWith("GET /dir/a.txt?x=1 HTTP/1.1\r\n", request);
 				Assert.DoesNotContain("Proxy-Connection", request);
@@ -40,14 +32,7 @@ namespace SmileProxy.Tests
 			Assert.Equal("", header.Host);
 			Assert.Equal("", header.GetHeader());
 
-			int port = FreePort();
-			Listener listener = new Listener(port);
-			listener.Start();
-			try {
-				Assert.Empty(Ask(port, "GET /a.txt HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"));
-			} finally {
-				listener.Stop();
-			}
+			Through(port => Assert.Empty(Ask(port, "GET /a.txt HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n")));
 		}
 
 		[Fact]
