@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.Text;
 using System.Threading;
-using SmileProxy;
 using Xunit;
 
 // フォームを二つのスレッドで同時に作ると libgdiplus が落ちるため、並列実行しない
