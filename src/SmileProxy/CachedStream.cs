@@ -128,15 +128,15 @@ namespace SmileProxy
 			if (_CacheStream != null) {
 				_CacheStream.Close();
 				_CacheStream = null;
+				// ロックはキャッシュストリームを開いたインスタンスだけが解除する
+				try {
+					Directory.Delete(CachePathTmp, false);
+				} catch { }
 			}
 			if (_InStream != null) {
 				_InStream = null;
 			}
 			_CacheExists = false;
-
-			try {
-				Directory.Delete(CachePathTmp, false);
-			} catch { }
 
 			base.Close();
 		}
@@ -193,10 +193,10 @@ namespace SmileProxy
 		public override void SetLength(long value)
 		{
 			if (_InStream != null) {
-				_InStream.Position = value;
+				_InStream.SetLength(value);
 			}
 			if (_CacheStream != null) {
-				_CacheStream.Position = value;
+				_CacheStream.SetLength(value);
 			}
 		}
 
@@ -224,7 +224,7 @@ namespace SmileProxy
 			if (CacheExists && _CacheStream != null) {
 				// キャッシュからデータを取得する
 				readSize = _CacheStream.Read(buffer, offset, count);
-				if (_InStream.CanSeek && _CacheStream.CanSeek) {
+				if (_InStream != null && _InStream.CanSeek && _CacheStream.CanSeek) {
 					pos = _CacheStream.Position;
 				}
 				if (_InStream != null && _InStream.CanSeek && _CacheStream.CanSeek) {
@@ -232,7 +232,7 @@ namespace SmileProxy
 				}
 			} else if (_InStream != null) {
 				// キャッシュが無いので読み取りストリームからデータを取得する
-				if (_InStream.CanSeek && _CacheStream.CanSeek) {
+				if (_InStream.CanSeek && _CacheStream != null && _CacheStream.CanSeek) {
 					pos = _InStream.Position;
 				}
 				readSize = _InStream.Read(buffer, offset, count);
@@ -250,7 +250,7 @@ namespace SmileProxy
 		public override void Write(byte[] buffer, int offset, int count)
 		{
 			if (_InStream != null) {
-				if (_InStream.CanSeek && _CacheStream.CanSeek) {
+				if (_InStream.CanSeek && _CacheStream != null && _CacheStream.CanSeek) {
 					_CacheStream.Position = _InStream.Position;
 				}
 				_InStream.Write(buffer, offset, count);

@@ -32,6 +32,9 @@ namespace SmileProxy
 		/// <summary> 中継対象のHTTPヘッダー </summary>
 		private HttpHeader _HttpHeader = null;
 
+		/// <summary> ヘッダに続いて受け取ったリクエストの本体 </summary>
+		private MemoryStream _Body = new MemoryStream();
+
 
 
 		//--------------------
@@ -48,14 +51,20 @@ namespace SmileProxy
 				RecvRequest();
 				SendRequest();
 				TransferResponse();
+			} catch (Exception) {
+				// 通信の失敗 (切断・名前解決・接続の失敗) はこの接続だけを終える
 			} finally {
 				if (_ServerSocket != null) {
-					_ServerSocket.Shutdown(SocketShutdown.Both);
+					if (_ServerSocket.Connected) {
+						_ServerSocket.Shutdown(SocketShutdown.Both);
+					}
 					_ServerSocket.Close();
 					_ServerSocket = null;
 				}
 				if (_ClientSocket != null) {
-					_ClientSocket.Shutdown(SocketShutdown.Both);
+					if (_ClientSocket.Connected) {
+						_ClientSocket.Shutdown(SocketShutdown.Both);
+					}
 					_ClientSocket.Close();
 					_ClientSocket = null;
 				}
@@ -73,6 +82,7 @@ namespace SmileProxy
 			string request = "";
 			byte[] buffer = new byte[_BufferSize];
 			int readsize = 0;
+			int end = 0;
 			try {
 				ns = new NetworkStream(_ClientSocket, FileAccess.Read);
 				bs = new BufferedStream(ns, _BufferSize);
@@ -83,7 +93,11 @@ namespace SmileProxy
 						break;
 					}
 					request += Encoding.ASCII.GetString(buffer, 0, readsize);
-					if (request.EndsWith("\r\n\r\n")) {
+					if ((end = request.IndexOf("\r\n\r\n")) >= 0) {
+						// ヘッダの後に続いて届いた本体は分けておく
+						end += 4;
+						_Body = new MemoryStream(buffer, end - (request.Length - readsize), request.Length - end);
+						request = request.Substring(0, end);
 						break;
 					}
 				}
@@ -126,6 +140,19 @@ namespace SmileProxy
 				bs = new BufferedStream(ns, _BufferSize);
 				sw = new StreamWriter(bs, Encoding.ASCII);
 				sw.Write(_HttpHeader.GetHeader());
+				sw.Flush();
+				// リクエストの本体を Content-Length の分だけ転送する
+				if (_HttpHeader.Items["Content-Length"] != null) {
+					_Body.WriteTo(bs);
+					long rest = long.Parse(_HttpHeader.Items["Content-Length"].Value) - _Body.Length;
+					NetworkStream ns_client = new NetworkStream(_ClientSocket, FileAccess.Read);
+					byte[] buffer = new byte[_BufferSize];
+					int readsize = 0;
+					while (rest > 0 && (readsize = ns_client.Read(buffer, 0, (int)Math.Min(buffer.Length, rest))) > 0) {
+						bs.Write(buffer, 0, readsize);
+						rest -= readsize;
+					}
+				}
 			} finally {
 				if (sw != null) {
 					sw.Close();

@@ -44,6 +44,26 @@ namespace SmileProxy.Tests
 				Through(port => Assert.Equal(origin.Answer, Ask(port, Video)));
 			}
 			Assert.False(File.Exists(Path.Combine(dir, "cache", "sm12345.flv")));
+			// ロックは持ち主のものなので残る
+			Assert.True(Directory.Exists(Path.Combine(dir, "cache", "sm12345.flv.lock")));
+		}
+
+		[Fact]
+		public void CachedStreamReadsWithoutInputAndSetsTheFileLength()
+		{
+			string dir = EnterTempDir();
+			Directory.CreateDirectory(Path.Combine(dir, "cache"));
+			File.WriteAllBytes(Path.Combine(dir, "cache", "a.flv"), Body(1));
+			byte[] buffer = new byte[10];
+			CachedStream cached = new CachedStream("a.flv");
+			Assert.Equal(10, cached.Read(buffer, 0, 10));
+			cached.SetLength(3);
+			cached.Close();
+			Assert.Equal(3, new FileInfo(Path.Combine(dir, "cache", "a.flv")).Length);
+
+			// ロック中は読み取りストリームをそのまま読む
+			Directory.CreateDirectory(Path.Combine(dir, "cache", "b.flv.lock"));
+			Assert.Equal(5, new CachedStream("b.flv", new MemoryStream(new byte[5])).Read(buffer, 0, 10));
 		}
 
 		[Fact]

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -132,7 +133,9 @@ namespace SmileProxy.Tests
 					using (Socket s = _Listener.AcceptSocket()) {
 						string request = "";
 						byte[] buffer = new byte[4096];
-						while (!request.EndsWith("\r\n\r\n")) {
+						// ヘッダと、Content-Length の分の本体を受け取る
+						int end;
+						while ((end = request.IndexOf("\r\n\r\n")) < 0 || request.Length < end + 4 + BodyLength(request)) {
 							int n = s.Receive(buffer);
 							if (n <= 0) {
 								break;
@@ -149,6 +152,12 @@ namespace SmileProxy.Tests
 			} catch (SocketException) {
 			} catch (ObjectDisposedException) {
 			}
+		}
+
+		private static int BodyLength(string request)
+		{
+			Match m = Regex.Match(request, @"\r\nContent-Length: (\d+)");
+			return m.Success ? int.Parse(m.Groups[1].Value) : 0;
 		}
 
 		public void Dispose()

@@ -25,6 +25,19 @@ namespace SmileProxy.Tests
 		}
 
 		[Fact]
+		public void PostBodyIsForwarded()
+		{
+			// 本体はヘッダと同じ送信で届き、一度の読み取りに収まらない
+			string body = new string('b', 20000);
+			byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\nok");
+			using (Origin origin = new Origin(0, answer)) {
+				Through(port => Assert.Equal(answer, Ask(port, "POST http://127.0.0.1:" + origin.Port + "/p HTTP/1.1\r\n"
+					+ "Content-Length: 20000\r\n\r\n" + body)));
+				Assert.EndsWith("\r\n\r\n" + body, Assert.Single(origin.Requests));
+			}
+		}
+
+		[Fact]
 		public void RequestThatIsNotAnAbsoluteUriIsClosedWithNothingSent()
 		{
 			HttpHeader header = new HttpHeader();

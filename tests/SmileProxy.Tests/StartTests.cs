@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -8,13 +7,13 @@ using static SmileProxy.Tests.Helpers;
 
 namespace SmileProxy.Tests
 {
-	/// <summary> 起動: ビルドした SmileProxy.exe (と SmileProxy.exe.config) を mono で動かす </summary>
+	/// <summary> 起動: ビルドした SmileProxy.exe を mono で動かす </summary>
 	public class StartTests
 	{
 		[Fact]
 		public void ProgramRelaysAndSurvivesAnUnreachableServer()
 		{
-			// xunit が影コピーした場所ではなく、.exe.config のあるビルド先から起動する
+			// xunit が影コピーした場所ではなく、依存 DLL のあるビルド先から起動する
 			string exe = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SmileProxy.exe");
 			int port = FreePort();
 			string dir = EnterTempDir();
@@ -24,11 +23,8 @@ namespace SmileProxy.Tests
 				for (int i = 0; i < 300 && !Listening(port); i++) {
 					Thread.Sleep(100);
 				}
-				// 接続できないサーバーへのリクエスト: ワーカースレッドは例外で終わる
-				using (TcpClient c = new TcpClient("127.0.0.1", port)) {
-					byte[] data = Encoding.ASCII.GetBytes("GET http://127.0.0.1:1/ HTTP/1.1\r\n\r\n");
-					c.GetStream().Write(data, 0, data.Length);
-				}
+				// 接続できないサーバーへのリクエスト: 何も返さずにクライアントとの接続を閉じる
+				Assert.Empty(Ask(port, "GET http://127.0.0.1:1/ HTTP/1.1\r\n\r\n"));
 				Thread.Sleep(1000);
 
 				byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\nhello");
