@@ -19,6 +19,7 @@ namespace SmileProxy.Tests
 			try {
 				MenuItem status = Get<MenuItem>(form, "menuStatus");
 				Assert.True(Listening(port));
+				Settle(Get<Listener>(form, "_Listener"));
 				status.PerformClick();
 				Assert.Equal("開始", status.Text);
 				Assert.False(Listening(port));

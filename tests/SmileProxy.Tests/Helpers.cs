@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -45,7 +46,18 @@ namespace SmileProxy.Tests
 			try {
 				body(port);
 			} finally {
+				Settle(listener);
 				listener.Stop();
+			}
+		}
+
+		/// <summary> ワーカースレッドが終わるのを待つ (Mono は終わりかけのスレッドを Abort すると落ちることがある) </summary>
+		public static void Settle(Listener listener)
+		{
+			if (listener != null && listener.IsStarted) {
+				foreach (Thread thread in Get<ArrayList>(listener, "_WorkerThreads")) {
+					thread.Join(10000);
+				}
 			}
 		}
 
@@ -77,6 +89,7 @@ namespace SmileProxy.Tests
 		/// <summary> フォームのリスナーを止めて破棄する </summary>
 		public static void Close(FormMain form)
 		{
+			Settle(Get<Listener>(form, "_Listener"));
 			Call(form, "ListenerStop");
 			form.Dispose();
 		}
@@ -85,6 +98,9 @@ namespace SmileProxy.Tests
 		{
 			try {
 				using (TcpClient c = new TcpClient("127.0.0.1", port)) {
+					// プロキシが接続を閉じるまで待つ (ワーカーは登録され、仕事を終えている)
+					c.Client.Shutdown(SocketShutdown.Send);
+					c.GetStream().Read(new byte[1], 0, 1);
 					return true;
 				}
 			} catch (SocketException) {
