@@ -99,6 +99,7 @@ namespace SmileProxy.Tests
 			try {
 				using (TcpClient c = new TcpClient("127.0.0.1", port)) {
 					// プロキシが接続を閉じるまで待つ (ワーカーは登録され、仕事を終えている)
+					c.ReceiveTimeout = 10000;
 					c.Client.Shutdown(SocketShutdown.Send);
 					c.GetStream().Read(new byte[1], 0, 1);
 					return true;
