@@ -129,8 +129,8 @@ namespace SmileProxy
 			}
 			_ServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			IPAddress ipAddress = Dns.Resolve(_HttpHeader.Host).AddressList[0];
-			IPEndPoint localEndPoint = new IPEndPoint(ipAddress, _HttpHeader.Port);
-			_ServerSocket.Connect(localEndPoint);
+			IPEndPoint remoteEndPoint = new IPEndPoint(ipAddress, _HttpHeader.Port);
+			_ServerSocket.Connect(remoteEndPoint);
 
 			NetworkStream ns = null;
 			BufferedStream bs = null;
