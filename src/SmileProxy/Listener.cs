@@ -132,14 +132,13 @@ namespace SmileProxy
 		/// <summary> ワーカー情報のガベージコレクト </summary>
 		private void _CollectWorker()
 		{
-			ArrayList old = null;
-			old = new ArrayList();
+			ArrayList running = new ArrayList();
 			foreach (Thread thread in _WorkerThreads) {
 				if (thread.ThreadState != System.Threading.ThreadState.Stopped) {
-					old.Add(thread);
+					running.Add(thread);
 				}
 			}
-			_WorkerThreads = old;
+			_WorkerThreads = running;
 		}
 	}
 }
