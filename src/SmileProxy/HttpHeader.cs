@@ -90,7 +90,7 @@ namespace SmileProxy
 		public string Host {
 			get { return _host; }
 			set {
-				if (value == "") {
+				if (value == null) {
 					value = "";
 				}
 				_host = value;
@@ -123,7 +123,7 @@ namespace SmileProxy
 		public string Rest {
 			get { return _rest; }
 			set {
-				if (value == "") {
+				if (value == null) {
 					value = "";
 				}
 				_rest = value;
