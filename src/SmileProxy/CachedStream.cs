@@ -1,7 +1,6 @@
 namespace SmileProxy
 {
 	using System.IO;
-	using Encoding = System.Text.Encoding;
 
 	public class CachedStream : Stream
 	{
