@@ -224,10 +224,7 @@ namespace SmileProxy
 				// キャッシュからデータを取得する
 				readSize = _CacheStream.Read(buffer, offset, count);
 				if (_InStream != null && _InStream.CanSeek && _CacheStream.CanSeek) {
-					pos = _CacheStream.Position;
-				}
-				if (_InStream != null && _InStream.CanSeek && _CacheStream.CanSeek) {
-					_InStream.Position = pos;
+					_InStream.Position = _CacheStream.Position;
 				}
 			} else if (_InStream != null) {
 				// キャッシュが無いので読み取りストリームからデータを取得する
